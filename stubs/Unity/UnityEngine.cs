@@ -357,7 +357,7 @@ namespace UnityEngine
         public Vector2 sizeDelta;
         public Vector2 anchoredPosition;
 
-        public Rect rect => new Rect(0f, 0f, sizeDelta.x, sizeDelta.y);
+        public Rect rect => new Rect { width = sizeDelta.x, height = sizeDelta.y };
     }
 
     public class Behaviour : Component
@@ -517,18 +517,8 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float x;
-        public float y;
         public float width;
         public float height;
-
-        public Rect(float x, float y, float width, float height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
     }
 
     public struct Color
