@@ -92,6 +92,9 @@ internal static class Program
                 Button noTitle = NoTitleButton(gui);
                 Click(noTitle != null && noTitle.gameObject.activeInHierarchy ? noTitle.gameObject : null, "No No Title button is shown.");
                 break;
+            case "pad":
+                UIGamePad.Press(gui.gameObject, argument);
+                break;
             case "set":
                 Set(plugin, argument);
                 break;
@@ -104,7 +107,7 @@ internal static class Program
             case "quit":
                 return false;
             default:
-                Console.WriteLine("Commands: spawn NAME, unlock ID, reset ID, resetall, open, close, hide, click ID, yes, no, notitle, set KEY = VALUE, wait SECONDS, look, quit.");
+                Console.WriteLine("Commands: spawn NAME, unlock ID, reset ID, resetall, open, close, hide, click ID, yes, no, notitle, pad KEY, set KEY = VALUE, wait SECONDS, look, quit.");
                 break;
         }
 

@@ -29,9 +29,11 @@ public sealed class InventoryGui : MonoBehaviour
         panel.SetActive(false);
         m_achievementsPanel = panel.AddComponent<AchievementsGui>();
 
-        GameObject close = NewChild("Closebutton", panel.transform, typeof(Image), typeof(Button));
+        GameObject close = NewChild("Closebutton", panel.transform, typeof(Image), typeof(Button), typeof(UIGamePad));
         ((RectTransform)close.transform).sizeDelta = new Vector2(170f, 46f);
         close.GetComponent<Button>().onClick.AddListener(OnCloseAchievements);
+        close.GetComponent<UIGamePad>().m_keyCode = "JoyButtonB";
+        close.GetComponent<UIGamePad>().m_button = close.GetComponent<Button>();
         NewChild("Text", close.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>().text = Localization.instance.Localize("$menu_close");
 
         m_achievementsPanel.m_achievementDetails = NewChild("AchievementDetails", panel.transform);
@@ -99,10 +101,24 @@ public sealed class ButtonSfx : MonoBehaviour
     public Selectable m_selectable;
 }
 
+/// <summary>Maps a gamepad key to a button: the panel's Close button answers JoyButtonB.</summary>
 public sealed class UIGamePad : MonoBehaviour
 {
+    public string m_keyCode;
     public Button m_button;
     public Button m_submit;
+
+    /// <summary>A gamepad key press: every active pad under root mapped to the key clicks its button.</summary>
+    public static void Press(GameObject root, string keyCode)
+    {
+        foreach (UIGamePad pad in root.GetComponentsInChildren<UIGamePad>(false))
+        {
+            if (pad.enabled && pad.m_keyCode == keyCode && pad.m_button != null && pad.m_button.interactable)
+            {
+                pad.m_button.onClick.Invoke();
+            }
+        }
+    }
 }
 
 public sealed class UIInputHandler : MonoBehaviour
