@@ -534,6 +534,11 @@ namespace ElveZa.UI
                 handlers[i].m_onRightDown = null;
             }
 
+            // The copied UIGamePad would map the gamepad close key to the clone, so it is removed.
+            UIGamePad[] gamePads = clone.GetComponentsInChildren<UIGamePad>(true);
+            for (int i = 0; i < gamePads.Length; i++)
+                UnityEngine.Object.Destroy(gamePads[i]);
+
             _noTitleButtonText = FindPrimaryButtonText(clone);
             PositionNoTitleButton(closeButton, _noTitleButton);
             UpdateNoTitleButton();

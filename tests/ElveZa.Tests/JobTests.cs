@@ -121,6 +121,13 @@ namespace ElveZa.Tests
             Assert.True(NoTitleButton.interactable);
             session.Messages();
 
+            // The gamepad close key closes the panel and leaves the title alone.
+            UIGamePad.Press(session.Gui.gameObject, "JoyButtonB");
+            Session.Frames();
+            Assert.False(session.Gui.m_achievementsPanel.gameObject.activeSelf);
+            Assert.Equal("newblood", TitleRuntime.ActiveTitleId);
+            session.Open();
+
             Mouse.Click(NoTitleButton.gameObject);
             Session.Frames();
 
