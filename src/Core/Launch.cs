@@ -16,7 +16,7 @@ namespace ElveZa.Core
     {
         public const string PluginGUID = "brivovel.beldevio.ElveZa";
         public const string PluginName = "ElveZa";
-        public const string PluginVersion = "0.1.0";
+        public const string PluginVersion = "0.3.2";
 
         internal static Launch Instance { get; private set; }
 

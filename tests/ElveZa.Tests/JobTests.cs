@@ -33,7 +33,7 @@ namespace ElveZa.Tests
 
             Assert.True(Directory.Exists(session.ModFolder));
             Assert.Contains("Loaded 53 vanilla-achievement title reward(s)", session.Log);
-            Assert.Contains("ElveZa 0.1.0 initialized.", session.Log);
+            Assert.Contains("ElveZa 0.3.2 initialized.", session.Log);
             Assert.Contains("brivovel.beldevio.ElveZa", Harmony.GetPatchInfo(typeof(Player).GetMethod("GetHoverName")).Owners);
         }
 
