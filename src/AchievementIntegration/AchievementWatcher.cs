@@ -105,8 +105,9 @@ namespace ElveZa.AchievementIntegration
         {
             MarkDirty(reason);
 
-            // Without a local player, only the dirty flag is left for Tick to act on.
-            if (Player.m_localPlayer == null || Game.instance == null || Game.instance.GetPlayerProfile() == null) return;
+            // Before Initialize or after Shutdown nothing scans; without a local player, only the
+            // dirty flag is left for Tick to act on.
+            if (!_initialized || Player.m_localPlayer == null || Game.instance == null || Game.instance.GetPlayerProfile() == null) return;
 
             ScanNow(Time.unscaledTime);
         }
