@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ElveZa.AchievementIntegration;
 using ElveZa.Data;
 using ElveZa.Runtime;
@@ -56,10 +57,19 @@ namespace ElveZa.UI
 
         internal static void Hide()
         {
-            // The stack is popped only when our popup is on top, so another mod's or the game's
-            // popup is never removed.
+            // Our popup is taken out even when other popups stand above it; those are put back in
+            // their order, so another mod's or the game's popup is never removed.
             if (IsOurPopupTopmost())
                 UnifiedPopup.Pop();
+            else if (IsOurPopupInStack())
+            {
+                Stack<PopupBase> above = new Stack<PopupBase>();
+                while (!ReferenceEquals(UnifiedPopup.instance.popupStack.Peek(), _popup))
+                    above.Push(UnifiedPopup.instance.popupStack.Pop());
+                UnifiedPopup.instance.popupStack.Pop();
+                while (above.Count > 0)
+                    UnifiedPopup.instance.popupStack.Push(above.Pop());
+            }
 
             _popup = null;
             _pendingTitleId = string.Empty;
