@@ -9,17 +9,16 @@ namespace ElveZa.Configuration
     /// </summary>
     internal static class ServerSyncBridge
     {
-        private static object _syncObject;
+        private static ConfigSync _syncObject;
 
         internal static void Initialize(string pluginGuid, string displayName, string version)
         {
-            ConfigSync syncObject = new ConfigSync(pluginGuid)
+            _syncObject = new ConfigSync(pluginGuid)
             {
                 DisplayName = displayName,
                 CurrentVersion = version,
                 MinimumRequiredVersion = version
             };
-            _syncObject = syncObject;
         }
 
         internal static void AddLockingConfigEntry(ConfigEntry<bool> entry)
@@ -42,13 +41,12 @@ namespace ElveZa.Configuration
 
         private static ConfigSync GetSync()
         {
-            ConfigSync syncObject = _syncObject as ConfigSync;
-            if (syncObject == null)
+            if (_syncObject == null)
             {
                 throw new System.InvalidOperationException("ServerSyncBridge used before initialization.");
             }
 
-            return syncObject;
+            return _syncObject;
         }
     }
 }
