@@ -18,12 +18,6 @@ namespace ElveZa.Runtime
         internal static IReadOnlyList<TitleDefinition> Definitions { get { return DefinitionsInternal; } }
         internal static uint Fingerprint { get { return _fingerprint; } }
 
-        /// <summary>
-        /// Format: entries separated by ';', each entry
-        /// "matcher|titleId|display[|nameFormat[|color]]". A matcher is id:, name: or auto:.
-        /// </summary>
-        private const string DefaultTitleRewards = "id:AllBosses|forsakensbane|Forsaken's Bane;id:AllBossesHard|doomwalker|Doomwalker;id:AllBossesNormal|realmwarden|Realmwarden;id:AllBuildPieces|masterbuilder|Master Builder;id:AllFoodCooked|masterchef|Master Chef;id:AllFoodEaten|ironstomach|Iron Stomach;id:AllItemCraft|masterartisan|Master Artisan;id:AllMiniBosses|legendhunter|Legend Hunter;id:AllWeaponCraft|arsenalkeeper|Arsenal Keeper;id:Arrived|newblood|New Blood;id:BigFish|masterangler|Master Angler;id:Boss1Eikthyr|stormtouched|Stormtouched;id:Boss2Elder|rootbreaker|Rootbreaker;id:Boss3Bonemass|lightbringer|Lightbringer;id:Boss4Moder|dragonsbane|Dragonsbane;id:Boss5Yagluth|kingsbane|Kingsbane;id:Boss6Queen|hivebreaker|Hivebreaker;id:Boss7Fader|flamebreaker|Flamebreaker;id:Boss8FrozenKing|chainbreaker|Chainbreaker;id:BuildDyrnwyn|flameforged|Flameforged;id:BuildHigh|skybuilder|Skybuilder;id:BuildHighWorld|cloudpiercer|Cloudpiercer;id:BuildHouse|homesteader|Homesteader;id:BuildVillage|hearthjarl|Hearth Jarl;id:ChildOfOdin|odinschosen|Odin's Chosen;id:DeathByAllTypes|deathscompanion|Death's Companion;id:DeathByObliterator|atomized|Atomized;id:DeathByTree|timbered|Timbered;id:DeathByTreeAll|treemagnet|Tree Magnet;id:ExploreNSEW|wayfinder|Wayfinder;id:ExploreNSEWNoMap|pathless|Pathless;id:FindAllTrophies|trophykeeper|Trophy Keeper;id:FirstDeath|returned|Returned;id:GrindBuild|architect|Architect;id:GrindComfort|hearthkeeper|Hearthkeeper;id:GrindCook|cookfireveteran|Cookfire Veteran;id:GrindDays|survivor|Survivor;id:GrindEat|bottomless|Bottomless;id:GrindFish|fishmaster|Fishmaster;id:GrindForager|wildharvester|Wild Harvester;id:GrindHarvest|harvestlord|Harvest Lord;id:GrindHoney|beekeeper|Beekeeper;id:GrindLeviathan|leviathansbane|Leviathan's Bane;id:GrindSail|searover|Sea Rover;id:GrindSailHelm|helmsman|Helmsman;id:GrindTreasure|treasurehunter|Treasure Hunter;id:GrindTrees|woodsman|Woodsman;id:KillAllCreatures|beastbane|Beastbane;id:KillAllCreaturesHard|apexhunter|Apex Hunter;id:KingsQueens|crownbreaker|Crownbreaker;id:MultiplayerBoss|oathbound|Oathbound;id:SailEdge|edgewalker|Edgewalker;id:SoloBoss|lonewolf|Lone Wolf";
-
         private static readonly List<TitleDefinition> DefinitionsInternal = new List<TitleDefinition>();
         private static readonly Dictionary<string, TitleDefinition> ById = new Dictionary<string, TitleDefinition>(StringComparer.OrdinalIgnoreCase);
         private static uint _fingerprint;
@@ -42,9 +36,13 @@ namespace ElveZa.Runtime
             _lastCoverageSignature = null;
         }
 
+        /// <summary>
+        /// Format: entries separated by ';', each entry
+        /// "matcher|titleId|display[|nameFormat[|color]]". A matcher is id:, name: or auto:.
+        /// </summary>
         internal static void RebuildFromConfig()
         {
-            string value = BARConfig.TitleRewards != null ? BARConfig.TitleRewards.Value : DefaultTitleRewards;
+            string value = BARConfig.TitleRewards != null ? BARConfig.TitleRewards.Value : BARConfig.DefaultTitleRewards;
             // The hash is taken from the raw config text, before parsing, so any textual edit
             // changes it, including edits to invalid entries. An empty or whitespace value gives
             // the hash of that text.
